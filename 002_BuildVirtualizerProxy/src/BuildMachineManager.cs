@@ -104,6 +104,7 @@ namespace BuildVirtualizerProxy
                         {
                             Trace.TraceError("Failed to process reservation cleanly the exception was:\n{0}", error);
                         }
+                        m_CurrentReservation = null;
                     }
                 }
                 else
