@@ -30,7 +30,7 @@ namespace Tests
                     // 127.0.0.2 is permitted but not served by the proxy; the tests play its agent.
                     BuildVirtualizer.Properties.Settings.Default["PermittedBuildMachines"] = new string[] { "BUILDSERVER1", "BUILDSERVER2", "127.0.0.2" };
                     BuildVirtualizer.Properties.Settings.Default["QueueTimeout"] = TimeSpan.FromSeconds(20);
-                    BuildVirtualizer.Properties.Settings.Default["InlineTimeout"] = TimeSpan.FromSeconds(10);
+                    BuildVirtualizer.Properties.Settings.Default["InlineTimeout"] = TimeSpan.FromSeconds(15);
                     BuildVirtualizerProxy.ServiceHelper.Start();
                     BuildVirtualizer.ServiceHelper.Run();
                     m_Started = true;

@@ -135,6 +135,10 @@ namespace Tests
             Assert.True( m_Agent.StopBuild( "Remoting", "Nightly_20261213.1", null ) );
             Assert.True( m_Agent.StopBuild( "Agent", "Nightly_20261213.1", null ) );
             Assert.Equal( new string[] { "Agent Nightly_20261213.1" }, m_AgentOnBuildMachine.Stops );
+
+            // Leaves the dispatcher idle for the next test, once the refused item has failed.
+            BuildQueueItem next = m_Dispatcher.QueueBuild( "Remoting", "Nightly" );
+            Assert.True( Hosts.WaitUntil( () => null != next.BuildUri, 30 ) );
         }
 
         [Fact]
@@ -179,7 +183,7 @@ namespace Tests
             Assert.True( watch.Elapsed > TimeSpan.FromSeconds( 20 ) );
 
             // Held past InquiryTimeout, so the failed item's reservation is dropped from the queue.
-            Assert.False( Hosts.WaitUntil( () => !held(), 8 ) );
+            Assert.False( Hosts.WaitUntil( () => !held(), 9 ) );
             client.Release( holder );
             Assert.True( Hosts.WaitUntil( () => null != next.BuildUri, 15 ) );
             Assert.Null( waiting.BuildUri );
