@@ -9,6 +9,7 @@ using Microsoft.TeamFoundation.Build.Proxy;
 using Microsoft.TeamFoundation.Server;
 using BuildVirtualizer.ReservationManager;
 using System.Runtime.Remoting;
+using System.Runtime.CompilerServices;
 
 namespace BuildVirtualizer
 {
@@ -24,14 +25,13 @@ namespace BuildVirtualizer
     {
         /// <summary>
         /// Holds requests that are waiting for the worker thread, in the order they arrived.
-        /// QueueBuild callers and the worker both touch it without a lock.
+        /// QueueBuild callers and the worker lock it.
         /// </summary>
         Queue<BuildQueueItem> m_Queue = new Queue<BuildQueueItem>();
         ReservationManagerClient m_ReservationManager = new ReservationManagerClient();
         
         /// <summary>
-        /// Created on first read of Current. Two threads reading Current for the first time at once
-        /// could each build and start an instance.
+        /// Created on first read of Current, which one thread at a time may do.
         /// </summary>
         private static BuildVirtualizerDispatcher m_Current;
         private static TraceSwitch m_TraceSwitch = new TraceSwitch("General", String.Empty);
@@ -42,6 +42,7 @@ namespace BuildVirtualizer
         
         public static BuildVirtualizerDispatcher Current
         {
+            [MethodImpl( MethodImplOptions.Synchronized )]
             get
             {
                 // The first access creates the instance and also starts its worker thread. Calling
@@ -76,7 +77,8 @@ namespace BuildVirtualizer
             // caller's thread and finishes before the item is queued.
             item.BuildMachine = ResolveBuildMachine( teamProject, buildType );
             
-            m_Queue.Enqueue( item );
+            lock( m_Queue )
+                m_Queue.Enqueue( item );
 
             return item;
         }
@@ -138,8 +140,7 @@ namespace BuildVirtualizer
 
             MappingCollection mappings = null;
 
-            // GetTempFileName creates an empty file straight away. The early return after a failed
-            // download skips the finally block below, so that file is not deleted.
+            // GetTempFileName creates an empty file straight away, so a failed download deletes it too.
             string tempFileName = Path.GetTempFileName();
             // Each team project keeps its mapping file at
             // $/<project>/TeamBuildTypes/BuildVirtualizer.xml.
@@ -157,6 +158,7 @@ namespace BuildVirtualizer
             {
                 if( m_TraceSwitch.TraceInfo )
                     Trace.TraceInformation( "Failed to download to mappings file from '{0}', that is OK, will return an empty one:\n{1}", serverFileName, ex );
+                File.Delete( tempFileName );
                 return new MappingCollection();
             }
 
@@ -205,7 +207,8 @@ namespace BuildVirtualizer
                     {
                         // This is set before processing starts so the catch block can log the item
                         // and StopBuild can see it.
-                        m_CurrentBuildQueueItem = m_Queue.Dequeue();
+                        lock( m_Queue )
+                            m_CurrentBuildQueueItem = m_Queue.Dequeue();
                         ProcessQueueBuildItem( m_CurrentBuildQueueItem );
                     }
                     catch( Exception ex )
@@ -268,8 +271,7 @@ Build Number = '{3}'", build.TeamProject, build.BuildType, build.BuildUri, build
 
         /// <summary>
         /// The build runs through four steps in order: reserve, wait for ready, run, release. If
-        /// any step throws, the rest are skipped, including the release, so a failed item leaves
-        /// its reservation held.
+        /// any step throws, the rest are skipped, except the release once a reservation is granted.
         /// </summary>
         private void ProcessQueueBuildItem( BuildQueueItem item )
         {
@@ -291,13 +293,18 @@ Build Type = '{1}'", m_CurrentBuildQueueItem.TeamProject, m_CurrentBuildQueueIte
 
             ReserveVirtualMachine( item );
 
-            // This needs the ticket that ReserveVirtualMachine set on the item, so the order
-            // cannot change.
-            WaitForReadyState( item );
+            try
+            {
+                // This needs the ticket that ReserveVirtualMachine set on the item, so the order
+                // cannot change.
+                WaitForReadyState( item );
 
-            RunBuildAndWait( item );
-
-            ReleaseVirtualMachine( item );
+                RunBuildAndWait( item );
+            }
+            finally
+            {
+                ReleaseVirtualMachine( item );
+            }
 
             if( m_TraceSwitch.TraceInfo )
                 Trace.TraceInformation( @"Finished Processing Build Queue Item.
@@ -525,7 +532,7 @@ Ticket = '{2}'", item.TeamProject, item.BuildType, item.Ticket );
 
             if( null != m_WorkerThread )
             {
-                // Aborting can interrupt an item partway through, so its reservation is never
+                // Aborting can interrupt an item partway through; a granted reservation is still
                 // released.
                 m_WorkerThread.Abort();
                 m_WorkerThread = null;

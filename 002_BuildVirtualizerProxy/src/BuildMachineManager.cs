@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 using BuildVirtualizerProxy.Properties;
@@ -68,6 +69,7 @@ namespace BuildVirtualizerProxy
         /// </summary>
         public static BuildMachineManager Current
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 if (m_Current == null)
@@ -94,9 +96,15 @@ namespace BuildVirtualizerProxy
                     {
                         // While a reservation is being processed it is out of the queue, so
                         // Inquire and Release find it through m_CurrentReservation.
-                        m_CurrentReservation = m_Queue.Dequeue();
+                        lock (this)
+                        {
+                            m_CurrentReservation = m_Queue.Dequeue();
+                        }
                         ProcessReservation(m_CurrentReservation);
-                        m_CurrentReservation = null;
+                        lock (this)
+                        {
+                            m_CurrentReservation = null;
+                        }
                     }
                     catch (Exception error)
                     {
@@ -104,7 +112,10 @@ namespace BuildVirtualizerProxy
                         {
                             Trace.TraceError("Failed to process reservation cleanly the exception was:\n{0}", error);
                         }
-                        m_CurrentReservation = null;
+                        lock (this)
+                        {
+                            m_CurrentReservation = null;
+                        }
                     }
                 }
                 else
@@ -122,6 +133,11 @@ namespace BuildVirtualizerProxy
                     reservation.Ticket, reservation.LastInquiry, reservation.ReleaseByDate, reservation.Status, reservation.BuildMachine);
             }
 
+            // A ticket released while it waited in the queue is dropped without restoring its machine.
+            if (reservation.Status == ReservationStatus.Released)
+            {
+                return;
+            }
 
             //Check to see if this reservation has already been orphaned (in testing, someone can queue up several reservations and then stop polling, when they
             // reach the head of the queue they should timeout and we should use that opportunity to log this rather than crashing the build machine).
@@ -149,8 +165,15 @@ namespace BuildVirtualizerProxy
             // time. With the 5-minute default, a machine ready at 10:00:00 must be released by
             // 10:05:00.
             reservation.ReleaseByDate = DateTime.Now + Settings.Default.ReservationTimeout;
-            // From here on Inquire returns Ready, which tells the client the machine is up.
-            reservation.Status = ReservationStatus.Ready;
+            // From here on Inquire returns Ready, which tells the client the machine is up, unless
+            // the client released it while it was being started.
+            lock (this)
+            {
+                if (reservation.Status != ReservationStatus.Released)
+                {
+                    reservation.Status = ReservationStatus.Ready;
+                }
+            }
 
             if (m_TraceSwitch.TraceInfo)
             {
@@ -303,6 +326,7 @@ namespace BuildVirtualizerProxy
         /// Queues the request and returns its ticket at once. The machine name is checked only when
         /// the request reaches the head of the queue.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public string Reserve(string buildServer)
         {
             Reservation reservation = new Reservation();
@@ -324,6 +348,7 @@ namespace BuildVirtualizerProxy
         /// Each inquiry counts as a heartbeat and resets LastInquiry. Returns Error for a ticket
         /// that is neither queued nor current.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public ReservationStatus Inquire(string ticket)
         {
             foreach (Reservation reservation in m_Queue)
@@ -365,6 +390,7 @@ namespace BuildVirtualizerProxy
         /// Also resets LastInquiry, so a release counts as a heartbeat. An unknown ticket is
         /// ignored. For the current reservation, the worker notices within PollPeriod.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Release(string ticket)
         {
             if (m_TraceSwitch.TraceInfo)

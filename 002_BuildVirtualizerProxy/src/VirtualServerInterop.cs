@@ -41,6 +41,7 @@ namespace BuildVirtualizerProxy
                 RPC_C_IMP_LEVEL_IMPERSONATE,
                 IntPtr.Zero,
                 EOAC_NONE);
+            Marshal.Release(IDispatchFrom);
             return hr;
         }
 

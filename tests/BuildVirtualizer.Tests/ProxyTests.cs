@@ -24,13 +24,25 @@ namespace Tests
             return ticket;
         }
 
+        void EndsInErrorWithoutReady(string ticket)
+        {
+            Assert.True(Hosts.WaitUntil(() =>
+            {
+                ReservationStatus status = m_Client.Inquire(ticket);
+                Assert.NotEqual(ReservationStatus.Ready, status);
+                return status == ReservationStatus.Error;
+            }, 30));
+        }
+
         [Fact]
         public void ReservationIsQueuedThenReadyUntilReleased()
         {
             Assert.Equal(ReservationStatus.Error, m_Client.Inquire("no such ticket"));
             string holder = ReserveReady("BUILDSERVER2");
             string ticket = m_Client.Reserve("BUILDSERVER1");
+            string dropped = m_Client.Reserve("BUILDSERVER2");
             Assert.Equal(ReservationStatus.Queued, m_Client.Inquire(ticket));
+            m_Client.Release(dropped);
 
             m_Client.Release(holder);
             Assert.True(Hosts.WaitUntil(() => m_Client.Inquire(ticket) == ReservationStatus.Ready, 10));
@@ -40,18 +52,17 @@ namespace Tests
             m_Client.Release(ticket);
             Assert.True(Hosts.WaitUntil(() => m_Client.Inquire(ticket) == ReservationStatus.Error, 10));
             Assert.Equal(VMVMState.VMVMState_Saved, Hosts.State("BUILDSERVER1"));
+
+            // Released while queued, so it is dropped and its machine never restored.
+            EndsInErrorWithoutReady(dropped);
+            Assert.Equal(VMVMState.VMVMState_Saved, Hosts.State("BUILDSERVER2"));
         }
 
         [Fact]
         public void MachineNotServedIsNeverRestored()
         {
             string ticket = m_Client.Reserve("NOSUCHMACHINE");
-            Assert.True(Hosts.WaitUntil(() =>
-            {
-                ReservationStatus status = m_Client.Inquire(ticket);
-                Assert.NotEqual(ReservationStatus.Ready, status);
-                return status == ReservationStatus.Error;
-            }, 30));
+            EndsInErrorWithoutReady(ticket);
             Assert.Equal(VMVMState.VMVMState_Saved, Hosts.State("NOSUCHMACHINE"));
         }
 

@@ -182,8 +182,8 @@ namespace Tests
             Assert.True( Hosts.WaitUntil( () => held() && null != next.Ticket, 40 ) );
             Assert.True( watch.Elapsed > TimeSpan.FromSeconds( 20 ) );
 
-            // Held past InquiryTimeout, so the failed item's reservation is dropped from the queue.
-            Assert.False( Hosts.WaitUntil( () => !held(), 9 ) );
+            // The failed item released its reservation before the next one was taken.
+            Assert.Equal( ReservationStatus.Released, client.Inquire( waiting.Ticket ) );
             client.Release( holder );
             Assert.True( Hosts.WaitUntil( () => null != next.BuildUri, 15 ) );
             Assert.Null( waiting.BuildUri );
