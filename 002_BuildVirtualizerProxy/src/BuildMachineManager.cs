@@ -101,10 +101,6 @@ namespace BuildVirtualizerProxy
                             m_CurrentReservation = m_Queue.Dequeue();
                         }
                         ProcessReservation(m_CurrentReservation);
-                        lock (this)
-                        {
-                            m_CurrentReservation = null;
-                        }
                     }
                     catch (Exception error)
                     {
@@ -112,6 +108,9 @@ namespace BuildVirtualizerProxy
                         {
                             Trace.TraceError("Failed to process reservation cleanly the exception was:\n{0}", error);
                         }
+                    }
+                    finally
+                    {
                         lock (this)
                         {
                             m_CurrentReservation = null;
