@@ -498,8 +498,7 @@ Team Project = '{0}'
 Build Type = '{1}'
 Build Machine = '{2}'", item.TeamProject, item.BuildType, item.BuildMachine );
 
-            string ticket = m_ReservationManager.Reserve( item.BuildMachine );
-            item.Ticket = ticket;
+            item.Ticket = m_ReservationManager.Reserve( item.BuildMachine );
 
             if( m_TraceSwitch.TraceInfo )
                 Trace.TraceInformation( @"Reservation granted:

@@ -15,8 +15,7 @@ namespace BuildVirtualizer
             if( null == m_Server )
                 m_Server = TeamFoundationServerFactory.GetServer( Properties.Settings.Default.TeamFoundationServer );
             
-            T service = (T)m_Server.GetService( typeof(T) );
-            return service;
+            return (T)m_Server.GetService( typeof(T) );
         }
     }
 }
